@@ -23,11 +23,13 @@ public class ExpertMathTests
         return sample;
     }
 
+    static readonly List<BearingParam> Lib = new List<BearingParam> { new BearingParam { name = "6205", BPFO = 3.6 } };
+
     static Passport MakePassport()
     {
         Passport p = new Passport { F = 1500, RF = 2, CF = 1, NKF = 3 };
         p.bearing.Add(new Bearing { name = "P0", mark = "" });
-        p.bearing.Add(new Bearing { name = "P1", mark = "" });
+        p.bearing.Add(new Bearing { name = "P1", mark = "6205" });
         return p;
     }
 
@@ -44,10 +46,132 @@ public class ExpertMathTests
         MathLib.CalculatedSampleData data = LoadSample();
         Assert.Equal(2, data.channels.Length);
         Passport p = MakePassport();
-        List<BearingParam> lib = new List<BearingParam>();
+        List<BearingParam> lib = Lib;
         double rms = MathLib.calcValue(data, lib, p, "S", 1, "O", 1, "V", 1, "У", 0, null);
         Assert.InRange(rms, 0.78, 0.80); // sqrt((1 + 0.25) / 2)
         Assert.InRange(MathLib.calcValue(data, lib, p, "A", 1, "O", 1, "V", 1, "У", 0, null), 0.95, 1.05);
         Assert.Equal(25, MathLib.calcValue(data, lib, p, "F", 1, "O", 1, "V", 1, "У", 0, null), 6);
+        // outer-race defect of bearing 6205 at 3.6 x 25 Hz = 90 Hz
+        Assert.InRange(MathLib.calcValue(data, lib, p, "A", 1, "PN", 1, "V", 1, "У", 0, null), 0.45, 0.55);
+        Assert.Equal(CommonUtils.FindRMS_BySelectedRange(data.channels[1].accel, null, 25000, 0, 0), rms, 9);
+    }
+
+    static string RunRules(string rules)
+    {
+        Directory.CreateDirectory(Dir);
+        File.WriteAllText(Dir + "rules.txt", rules, Encoding.GetEncoding("windows-1251"));
+        Diagnose.loadRules(Dir);
+        string result;
+        Diagnose.doRules(LoadSample(), Lib, MakePassport(), out result);
+        return result;
+    }
+
+    [Fact]
+    public void RulesReplaceTokensAndEvaluateScript()
+    {
+        string result = RunRules("var v = $S_1_O_1_V_1_У$; var a = $A_1_O_1_V_1_У$;\r\n[v > 0.5 ? 'Высокий уровень' : 'Норма', 'A=' + Math.round(a)]");
+        Assert.Equal("Высокий уровень\nA=1", result);
+    }
+
+    [Theory]
+    [InlineData("$S_x_O_1_V_1_У$", "ОшибкаПарсингаЗначения")]
+    [InlineData("$S_1_O_1_Q_1_У$", "НекорректноеЗначениеНаправления")]
+    [InlineData("$S_1_O_5_V_1_У$", "СигналНеНайден")]
+    [InlineData("$S_1_O_1_V_1_Ж$", "НекорректныйТипВибропараметра")]
+    public void RuleErrorsCarryTheirResourceMessage(string rules, string resource)
+    {
+        Assert.Contains(ExpertMath.Properties.Resources.ResourceManager.GetString(resource), RunRules(rules));
+    }
+
+    [Fact]
+    public void BearingLibraryIsReadFromShippedFile()
+    {
+        List<BearingParam> lib = new List<BearingParam>();
+        CommonUtils.LoadBearingParam(lib, AppDomain.CurrentDomain.BaseDirectory, Dir);
+        Assert.Equal(new[] { "6205", "6308", "22220" }, lib.ConvertAll(b => b.name));
+    }
+
+    [Fact]
+    public void PassportSavesLoadsAndFindsBearings()
+    {
+        string unit = Dir + "unit1";
+        Directory.CreateDirectory(unit);
+        Assert.Null(CommonUtils.tryLoadPassport_IfExist_NoError_FromAbsPath(Dir + "nounit"));
+        Assert.Empty(CommonUtils.loadPassport_NoError_FromAbsPath(Dir + "nounit").bearing);
+        CommonUtils.savePassport_ToAbsPath(MakePassport(), unit);
+        Passport p = CommonUtils.tryLoadPassport_IfExist_NoError_FromAbsPath(unit);
+        Assert.Equal(1500, p.F);
+        Assert.Equal("6205", CommonUtils.GetPassportBearing_ByPointName(p, "P1").mark);
+        Assert.Equal(1, CommonUtils.GetPassportBearingIndex_ByPointName(p, "P1"));
+        Assert.Equal(-1, CommonUtils.GetPassportBearingIndex_ByPointName(p, "P9"));
+    }
+
+    [Fact]
+    public void CatalogueSortsSamplesByDateWithAlarmsAndNames()
+    {
+        string unit = "cat" + Guid.NewGuid().ToString("N") + "/";
+        Directory.CreateDirectory(Dir + unit);
+        CommonUtils.DBPath = Dir;
+        string late = CommonUtils.GetSampleFileNameWithoutExtensionFromSampleFileDt(new DateTime(2024, 1, 5, 10, 0, 0));
+        string early = CommonUtils.GetSampleFileNameWithoutExtensionFromSampleFileDt(new DateTime(2023, 12, 31, 9, 30, 5));
+        File.WriteAllText(Dir + unit + late + ".bin", "");
+        File.WriteAllText(Dir + unit + early + ".bin", "");
+        File.WriteAllText(Dir + unit + late + ".frq", "3");
+        Assert.Equal("05_01_2024_10_00_00_4", late);
+        Assert.Equal(new[] { early, late }, CommonUtils.GetSampleFilesNamesAt(unit));
+        Assert.Equal(new[] { late + "3" }, CommonUtils.GetSampleFilesNamesWithAlarms(unit));
+        Assert.Equal(new[] { "31_12_2023_09_30_05", "05_01_2024_10_00_00" }, CommonUtils.GetUnifiedSamplesNamesAt(unit));
+        Assert.Equal(Localization.Resources.Выборка + " 31.12.23 09:30:05", CommonUtils.SampleFilesNamesToReadibleNames(new[] { early })[0]);
+        Assert.Equal(new[] { 5, 1, 2024 }, new ArraySegment<int>(CommonUtils.GetDatePartsDMYFromSampleFileName(late), 0, 3));
+        Assert.Null(CommonUtils.GetDatePartsDMYFromSampleFileName("x_y"));
+    }
+
+    [Fact]
+    public void CsvIsWrittenQuotedAndSplitBack()
+    {
+        Directory.CreateDirectory(Dir);
+        CommonUtils.SaveDataTableAsCsv(new[] { "name", "value" }, new string[,] { { "a;b", "say \"hi\"" }, { "1,5", "2" } }, Dir + "t.csv");
+        string[][] rows = CsvProcessor.New2ExplodeToStrings(File.ReadAllText(Dir + "t.csv").ToCharArray(), ';');
+        Assert.Equal(new[] { "name", "value" }, rows[0]);
+        Assert.Equal(new[] { "a;b", "1,5" }, rows[1]);
+        Assert.Equal(new[] { "say \"hi\"", "2" }, rows[2]);
+        Assert.Equal(new[] { "x", "y;z", "" }, CsvProcessor.SmartSplit("x;\"y;z\";", ';'));
+    }
+
+    [Fact]
+    public void ReferenceCurvesRoundTrip()
+    {
+        Directory.CreateDirectory(Dir);
+        ZedGraph.GraphObjList list = new ZedGraph.GraphObjList();
+        list.Add(new ZedGraph.TextObj("limit", 10, 20));
+        CommonUtils.saveStandart(Dir + "std.bin", new List<ZedGraph.GraphObjList> { list });
+        Assert.Equal("limit", ((ZedGraph.TextObj)CommonUtils.loadStandart(Dir + "std.bin")[0][0]).Text);
+    }
+
+    [Fact]
+    public void InterfaceLanguageSwitchesTexts()
+    {
+        System.Globalization.CultureInfo ui = System.Threading.Thread.CurrentThread.CurrentUICulture, c = System.Threading.Thread.CurrentThread.CurrentCulture;
+        try
+        {
+            CommonUtils.InitValue_IsUsing_en_US_Culture(true);
+            CommonUtils.Set_Selected_Culture_For_CurrentThread();
+            Assert.Equal("axial", MathLib.DirectionToString(MathLib.Direction.Axial, false));
+            CommonUtils.InitValue_IsUsing_en_US_Culture(false);
+            CommonUtils.Set_Selected_Culture_For_CurrentThread();
+            Assert.Equal("Вертикальный", MathLib.DirectionToString(MathLib.Direction.Vertical));
+            Assert.Equal("Сигнал не найден", ExpertMath.Properties.Resources.СигналНеНайден);
+        }
+        finally
+        {
+            System.Threading.Thread.CurrentThread.CurrentUICulture = ui;
+            System.Threading.Thread.CurrentThread.CurrentCulture = c;
+        }
+    }
+
+    [Fact]
+    public void DataCollectorDriveIsNotFoundWithoutDevice()
+    {
+        Assert.Null(CommonUtils.TryConnectToPion_AndGetDriveLetter());
     }
 }
