@@ -73,6 +73,13 @@ public class ExpertMathTests
         Assert.Equal("Высокий уровень\nA=1", result);
     }
 
+    [Fact]
+    public void FractionalHarmonicNumberIsReadUnderEnUs()
+    {
+        // 3.6 x 25 Hz is the 90 Hz tone of 0.5 g
+        Assert.Equal("0.5", UnderEnUs(() => RunRules("Math.round($A_3.6_O_1_V_1_У$ * 10) / 10")));
+    }
+
     [Theory]
     [InlineData("$S_x_O_1_V_1_У$", "ОшибкаПарсингаЗначения")]
     [InlineData("$S_1_O_1_Q_1_У$", "НекорректноеЗначениеНаправления")]
@@ -83,12 +90,26 @@ public class ExpertMathTests
         Assert.Contains(ExpertMath.Properties.Resources.ResourceManager.GetString(resource), RunRules(rules));
     }
 
-    [Fact]
-    public void BearingLibraryIsReadFromShippedFile()
+    // English is what Form3 offers besides Russian, and what any non-Russian system gets.
+    static T UnderEnUs<T>(Func<T> run)
     {
+        System.Globalization.CultureInfo c = System.Threading.Thread.CurrentThread.CurrentCulture;
+        System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
+        try { return run(); }
+        finally { System.Threading.Thread.CurrentThread.CurrentCulture = c; }
+    }
+
+    [Fact]
+    public void BearingLibraryIsReadFromShippedAndUserFilesUnderEnUs()
+    {
+        Directory.CreateDirectory(Dir);
+        string row = "<bearing><name>{0}</name><d>0</d><D>0</D><B>0</B><z>0</z><angle>0</angle><BPFO>4,5</BPFO><BPFI>0</BPFI><BSF>0</BSF><FTF>0</FTF></bearing>";
+        File.WriteAllText(Dir + "user_bearings.xml", "<bearings>" + string.Format(row, "U1") + string.Format(row, "end") + "</bearings>");
         List<BearingParam> lib = new List<BearingParam>();
-        CommonUtils.LoadBearingParam(lib, AppDomain.CurrentDomain.BaseDirectory, Dir);
-        Assert.Equal(new[] { "6205", "6308", "22220" }, lib.ConvertAll(b => b.name));
+        UnderEnUs(() => { CommonUtils.LoadBearingParam(lib, AppDomain.CurrentDomain.BaseDirectory, Dir); return 0; });
+        Assert.Equal(new[] { "6205", "6308", "22220", "U1" }, lib.ConvertAll(b => b.name));
+        Assert.Equal(3.585, lib[0].BPFO);
+        Assert.Equal(4.5, lib[3].BPFO);
     }
 
     [Fact]

@@ -125,17 +125,17 @@ namespace ExpertMath
                     BearingParam temp = new BearingParam();
                     temp.name = dsBearings.Tables[0].Rows[i].ItemArray[0].ToString();
 
-                    string strTemp = dsBearings.Tables[0].Rows[i].ItemArray[6].ToString().Replace('.', ',');
-                    temp.BPFO = Convert.ToDouble(strTemp);
+                    string strTemp = dsBearings.Tables[0].Rows[i].ItemArray[6].ToString().Replace(',', '.');
+                    temp.BPFO = Convert.ToDouble(strTemp, CultureInfo.InvariantCulture);
 
-                    strTemp = dsBearings.Tables[0].Rows[i].ItemArray[7].ToString().Replace('.', ',');
-                    temp.BPFI = Convert.ToDouble(strTemp);
+                    strTemp = dsBearings.Tables[0].Rows[i].ItemArray[7].ToString().Replace(',', '.');
+                    temp.BPFI = Convert.ToDouble(strTemp, CultureInfo.InvariantCulture);
 
-                    strTemp = dsBearings.Tables[0].Rows[i].ItemArray[8].ToString().Replace('.', ',');
-                    temp.BSF = Convert.ToDouble(strTemp);
+                    strTemp = dsBearings.Tables[0].Rows[i].ItemArray[8].ToString().Replace(',', '.');
+                    temp.BSF = Convert.ToDouble(strTemp, CultureInfo.InvariantCulture);
 
-                    strTemp = dsBearings.Tables[0].Rows[i].ItemArray[9].ToString().Replace('.', ',');
-                    temp.FTF = Convert.ToDouble(strTemp);
+                    strTemp = dsBearings.Tables[0].Rows[i].ItemArray[9].ToString().Replace(',', '.');
+                    temp.FTF = Convert.ToDouble(strTemp, CultureInfo.InvariantCulture);
 
                     bearingListTemp.Add(temp);
                 }
@@ -175,17 +175,17 @@ namespace ExpertMath
                         BearingParam temp = new BearingParam();
                         temp.name = dsBearings_User.Tables[0].Rows[i].ItemArray[0].ToString();
 
-                        string strTemp = dsBearings_User.Tables[0].Rows[i].ItemArray[6].ToString().Replace('.', ',');
-                        temp.BPFO = Convert.ToDouble(strTemp);
+                        string strTemp = dsBearings_User.Tables[0].Rows[i].ItemArray[6].ToString().Replace(',', '.');
+                        temp.BPFO = Convert.ToDouble(strTemp, CultureInfo.InvariantCulture);
 
-                        strTemp = dsBearings_User.Tables[0].Rows[i].ItemArray[7].ToString().Replace('.', ',');
-                        temp.BPFI = Convert.ToDouble(strTemp);
+                        strTemp = dsBearings_User.Tables[0].Rows[i].ItemArray[7].ToString().Replace(',', '.');
+                        temp.BPFI = Convert.ToDouble(strTemp, CultureInfo.InvariantCulture);
 
-                        strTemp = dsBearings_User.Tables[0].Rows[i].ItemArray[8].ToString().Replace('.', ',');
-                        temp.BSF = Convert.ToDouble(strTemp);
+                        strTemp = dsBearings_User.Tables[0].Rows[i].ItemArray[8].ToString().Replace(',', '.');
+                        temp.BSF = Convert.ToDouble(strTemp, CultureInfo.InvariantCulture);
 
-                        strTemp = dsBearings_User.Tables[0].Rows[i].ItemArray[9].ToString().Replace('.', ',');
-                        temp.FTF = Convert.ToDouble(strTemp);
+                        strTemp = dsBearings_User.Tables[0].Rows[i].ItemArray[9].ToString().Replace(',', '.');
+                        temp.FTF = Convert.ToDouble(strTemp, CultureInfo.InvariantCulture);
 
                         bearingListTemp.Add(temp);
                     }

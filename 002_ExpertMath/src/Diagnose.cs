@@ -41,7 +41,7 @@ namespace ExpertMath
                 string[] temp = Regex.Split(func, "_");
 
                 param = temp[0];
-                x = System.Convert.ToDouble(temp[1].Replace('.', ','));
+                x = System.Convert.ToDouble(temp[1].Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture);
                 point = temp[2];
                 f_start = System.Convert.ToInt16(temp[3]);
                 start = temp[4];
@@ -50,7 +50,7 @@ namespace ExpertMath
 
                 if (temp.Length > 7)
                 {
-                    x1 = System.Convert.ToDouble(temp[7].Replace('.', ','));
+                    x1 = System.Convert.ToDouble(temp[7].Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture);
                     accel = temp[8];
                 }
             }
