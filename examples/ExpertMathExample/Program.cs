@@ -37,6 +37,7 @@ static class Program
         List<BearingParam> bearingLib = new List<BearingParam>();
         CommonUtils.LoadBearingParam(bearingLib, startupPath, CommonUtils.DBPath);
         Diagnose.loadRules(startupPath);
+        Passport unitPassport = CommonUtils.loadPassport_FromAbsPath(CommonUtils.DBPath + unit);
 
         string[] samples = CommonUtils.GetSampleFilesNamesAt(unit);
         string[] names = CommonUtils.SampleFilesNamesToReadibleNames(samples);
@@ -45,7 +46,7 @@ static class Program
         {
             MathLib.CalculatedSampleData data = MathLib.LoadSample(CommonUtils.DBPath + unit + samples[i] + ".bin");
             string verdict;
-            Diagnose.doRules(data, bearingLib, CommonUtils.loadPassport_FromAbsPath(CommonUtils.DBPath + unit), out verdict);
+            Diagnose.doRules(data, bearingLib, unitPassport, out verdict);
             Console.WriteLine(names[i] + ":\n" + verdict);
             verdicts[0, i] = names[i];
             verdicts[1, i] = verdict;
