@@ -14,6 +14,11 @@ namespace Microsoft.JScript.Vsa
         {
             return new VsaEngine();
         }
+
+        public void Close()
+        {
+            Engine.Dispose();
+        }
     }
 }
 

@@ -54,6 +54,12 @@ public class ExpertMathTests
         // outer-race defect of bearing 6205 at 3.6 x 25 Hz = 90 Hz
         Assert.InRange(MathLib.calcValue(data, lib, p, "A", 1, "PN", 1, "V", 1, "У", 0, null), 0.45, 0.55);
         Assert.Equal(CommonUtils.FindRMS_BySelectedRange(data.channels[1].accel, null, 25000, 0, 0), rms, 9);
+        // the loader numbers channels from 0, and the first one is queried too
+        Assert.Equal(rms, MathLib.calcValue(data, lib, p, "S", 1, "O", 0, "V", 1, "У", 0, null), 9);
+        // a file holding some other object is not read as a sample
+        using (FileStream fs = File.Create(Dir + "other.bin"))
+            new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(fs, new Version(1, 0));
+        Assert.Throws<System.Runtime.Serialization.SerializationException>(() => CommonUtils.loadSample(Dir + "other.bin"));
     }
 
     static string RunRules(string rules)
@@ -104,7 +110,7 @@ public class ExpertMathTests
     {
         Directory.CreateDirectory(Dir);
         string row = "<bearing><name>{0}</name><d>0</d><D>0</D><B>0</B><z>0</z><angle>0</angle><BPFO>4,5</BPFO><BPFI>0</BPFI><BSF>0</BSF><FTF>0</FTF></bearing>";
-        File.WriteAllText(Dir + "user_bearings.xml", "<bearings>" + string.Format(row, "U1") + string.Format(row, "end") + "</bearings>");
+        File.WriteAllText(Dir + "user_bearings.xml", "<bearings>" + string.Format(row, "U1") + "</bearings>");
         List<BearingParam> lib = new List<BearingParam>();
         UnderEnUs(() => { CommonUtils.LoadBearingParam(lib, AppDomain.CurrentDomain.BaseDirectory, Dir); return 0; });
         Assert.Equal(new[] { "6205", "6308", "22220", "U1" }, lib.ConvertAll(b => b.name));
@@ -157,6 +163,7 @@ public class ExpertMathTests
         Assert.Equal(new[] { "a;b", "1,5" }, rows[1]);
         Assert.Equal(new[] { "say \"hi\"", "2" }, rows[2]);
         Assert.Equal(new[] { "x", "y;z", "" }, CsvProcessor.SmartSplit("x;\"y;z\";", ';'));
+        Assert.Equal(new[] { "" }, CsvProcessor.New2ExplodeToStrings("\nx".ToCharArray(), ';')[0]);
     }
 
     [Fact]

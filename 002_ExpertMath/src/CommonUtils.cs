@@ -50,7 +50,7 @@ namespace ExpertMath
         {
             string drive = null;
 
-            for (char letter = 'a'; letter < 'z'; letter += (char)1)
+            for (char letter = 'a'; letter <= 'z'; letter += (char)1)
             {
                 
                 try
@@ -76,6 +76,7 @@ namespace ExpertMath
             using (FileStream fs = new FileStream(sampleFilePath, FileMode.Open))
             {
                 BinaryFormatter formatter = new BinaryFormatter();
+                formatter.Binder = new KnownTypesBinder();
                 return (MathLib.Sample)formatter.Deserialize(fs);
             }
         }
@@ -89,12 +90,36 @@ namespace ExpertMath
             }
         }
 
+        // Sample and reference-curve files are read back only as this library's, ZedGraph's and
+        // System.Drawing's types, primitives and strings, and arrays and lists of them.
+        private class KnownTypesBinder : System.Runtime.Serialization.SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName);
+                if (type == null || !IsKnown(type))
+                    throw new System.Runtime.Serialization.SerializationException(typeName);
+                return type;
+            }
+
+            private static bool IsKnown(Type type)
+            {
+                if (type.IsArray)
+                    return IsKnown(type.GetElementType());
+                if (type.IsGenericType)
+                    return type.GetGenericTypeDefinition() == typeof(List<>) && IsKnown(type.GetGenericArguments()[0]);
+                return type.IsPrimitive || type.IsEnum || type == typeof(string) || type.Namespace == "System.Drawing"
+                    || type.Assembly == typeof(MathLib).Assembly || type.Assembly == typeof(GraphObjList).Assembly;
+            }
+        }
+
         // ЭТАЛОН
         public static List<GraphObjList> loadStandart(string filePath)
         {
             using (FileStream fs = new FileStream(filePath, FileMode.Open))
             {
                 BinaryFormatter formatter = new BinaryFormatter();
+                formatter.Binder = new KnownTypesBinder();
                 return (List<GraphObjList>)formatter.Deserialize(fs);
             }
         }
@@ -118,7 +143,7 @@ namespace ExpertMath
             dsBearings.ReadXml(applicationStartupPath + "\\bearing.xml");
 
             // здесь создаётся таблица описаний подшипников. В ней объекты BearingParam
-            for (int i = 0; i < dsBearings.Tables[0].Rows.Count - 1; i++)
+            for (int i = 0; i < dsBearings.Tables[0].Rows.Count; i++)
             {
                 try
                 {
@@ -168,7 +193,7 @@ namespace ExpertMath
             {
                 dsBearings_User.ReadXml(dBPath + "user_bearings.xml");
 
-                for (int i = 0; i < dsBearings_User.Tables[0].Rows.Count - 1; i++)
+                for (int i = 0; i < dsBearings_User.Tables[0].Rows.Count; i++)
                 {
                     try
                     {

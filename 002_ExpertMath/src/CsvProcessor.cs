@@ -109,7 +109,7 @@ namespace ExpertMath
                         else
                             if (csv[i] == '\r')
                             {
-                                if (quote == i - 1)//если конец кавычек
+                                if (quote == i - 1 && quote != -1)//если конец кавычек
                                 {
                                 }
                                 else
@@ -120,7 +120,7 @@ namespace ExpertMath
                             else
                                 if (csv[i] == '\n')
                                 {
-                                    if (quote == i - 1)//если конец кавычек
+                                    if (quote == i - 1 && quote != -1)//если конец кавычек
                                     {
                                         AddFieldToList(ref csv, lineOut, index, i - index - 1, ref part);
                                     }

@@ -115,7 +115,14 @@ namespace ExpertMath
             try
             {
                 VsaEngine ve = VsaEngine.CreateEngine();
-                doRulesResult = Eval.JScriptEvaluate(str, ve).ToString();
+                try
+                {
+                    doRulesResult = Eval.JScriptEvaluate(str, ve).ToString();
+                }
+                finally
+                {
+                    ve.Close();
+                }
                 doRulesResult = doRulesResult.Replace(',', '\n') ;
                 return true;
             }

@@ -1400,8 +1400,8 @@ namespace ExpertMath
         /// <summary>
         /// Computes one diagnostic value for a bearing, axis and signal kind: either the
         /// time-domain RMS, or a spectral search around a frequency derived from the measured shaft
-        /// speed. Preconditions are checked first, so an empty sample or a non-positive harm_num,
-        /// bear_index or unit_num throws before any search is made.
+        /// speed. Preconditions are checked first, so an empty sample, a non-positive harm_num or
+        /// unit_num, or a negative bear_index throws before any search is made.
         /// </summary>
         public static double calcValue(CalculatedSampleData sampleData, List<BearingParam> bearingLib, Passport passport,  string trans_type, double harm_num, string harm_type, int bear_index, string pos, int unit_num, string sig_type, double add_harm_num, string add_harm_type)
         {
@@ -1412,9 +1412,9 @@ namespace ExpertMath
             {
                 throw new Exception("harm_num <= 0");
             }
-            if (bear_index <= 0)
+            if (bear_index < 0)
             {
-                throw new Exception("bear_index <= 0");
+                throw new Exception("bear_index < 0");
             }
             if (unit_num <= 0)
             {
