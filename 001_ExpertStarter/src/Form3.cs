@@ -182,8 +182,9 @@ namespace ExpertStarter
 
         private void AcceptSettings()
         {
-            // The comparison has to run before DBPath is overwritten on the next line.
-            IsDBPathWasChanged =
+            // The comparison has to run before DBPath is overwritten on the next line, and a change
+            // made by an attempt whose save failed still counts.
+            IsDBPathWasChanged = IsDBPathWasChanged ||
             AppSettings.DBPath != textBox2.Text;
             AppSettings.DBPath = textBox2.Text;
             AppSettings.Use_en_US_Culture = comboBox1.SelectedIndex == 1;
