@@ -29,7 +29,7 @@ namespace ExpertMath
                 System.Globalization.CultureInfo ci1 = System.Globalization.CultureInfo.CurrentCulture;
                 System.Globalization.CultureInfo ci2 = System.Globalization.CultureInfo.CreateSpecificCulture("ru-RU");
 
-                isUsing_en_US_Culture = (ci1.Equals(ci2) == false) ? (true) : (false);
+                isUsing_en_US_Culture = ci1.Equals(ci2) == false;
             }
 
             IsUsing_en_US_Culture = (bool)isUsing_en_US_Culture;
@@ -466,7 +466,7 @@ namespace ExpertMath
                 unifiedDtStrings[i] = DateTimeToUnifiedDateTimeString(filesDts[i]);
             }
 
-            return unifiedDtStrings.ToArray();
+            return unifiedDtStrings;
         }
 
         /// <summary>

@@ -166,10 +166,8 @@ namespace ExpertMath
         {
             if (isPart)
             {
-                string sub = new string(source, index, count);
-                dest[dest.Count - 1] += sub;
+                dest[dest.Count - 1] += new string(source, index, count);
                 isPart = false;
-                sub = null;
             }
             else
             {

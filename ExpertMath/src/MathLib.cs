@@ -232,7 +232,7 @@ namespace ExpertMath
             accel = new double[len];
 
             for (int i = 0; i < len; i++)
-                accel[i] = ((double)value[i]) / ENGINEERING_CONST;
+                accel[i] = value[i] / ENGINEERING_CONST;
         }//normalize
         /// <summary>
         /// Интегрирование.
@@ -548,9 +548,7 @@ namespace ExpertMath
                     // then copied onward, so a run of spikes flattens to the last normal value.
                     for (int j = 1; j < count; j++)
                     {
-                        double current_j = Math.Abs(x[j]);
-                        
-                        if (current_j > mod * 10)
+                        if (Math.Abs(x[j]) > mod * 10)
                             x[j] = x[j - 1];
                     }
                 }
@@ -917,10 +915,9 @@ namespace ExpertMath
             for (int i = 0; i < max; i++)
             {
                 double fi = i - IndCenter;
-                double temp_pair = Math.Sin(fi * n_Pi) - Math.Sin(fi * m_Pi);
                 // Taps are symmetric and written from both ends at once, so 500 iterations fill
                 // all 1000 positions.
-                h[lower + i] = h[upper - i] = temp_pair / (fi * Math.PI);
+                h[lower + i] = h[upper - i] = (Math.Sin(fi * n_Pi) - Math.Sin(fi * m_Pi)) / (fi * Math.PI);
             }
 
             // Window setup: for 1000 taps, half is 499, fact is 499.5 and halfM is 500, so every
@@ -944,7 +941,7 @@ namespace ExpertMath
             {
                 // alpha runs from 0 at the outer taps towards 1 at the centre, so the weight grows
                 // from 0.08 at the ends to almost 1 in the middle.
-                double alpha = (double)i / fact;
+                double alpha = i / fact;
                 double fi = Math.PI * alpha;
                 double val = 0.54 - 0.46 * Math.Cos(fi);
                 h[lower] *= val; // Hamming
@@ -1558,7 +1555,7 @@ namespace ExpertMath
 
                 // Without an additional harmonic type, add_freq stays 0, so the MP and sideband
                 // searches then use 0 for it.
-                if ((object)add_harm_type != null)
+                if (add_harm_type != null)
                 {
                     add_freq = getFreq(bearingLib, passport, add_harm_type, bear_index, unit_num, session_value, out add_percent, out need_filtered_add);
                     if (add_freq == 0)
