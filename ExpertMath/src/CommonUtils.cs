@@ -55,9 +55,9 @@ namespace ExpertMath
                 
                 try
                 {
-                    System.IO.DriveInfo dr_ = new System.IO.DriveInfo(letter.ToString());
+                    System.IO.DriveInfo driveInfo = new System.IO.DriveInfo(letter.ToString());
                     
-                    if (dr_.VolumeLabel.ToLower().Contains("pion") || dr_.VolumeLabel.ToLower().Contains("pion-3"))
+                    if (driveInfo.VolumeLabel.ToLower().Contains("pion") || driveInfo.VolumeLabel.ToLower().Contains("pion-3"))
                     {
                         drive = letter.ToString() + ":\\";
                         break;
@@ -366,8 +366,8 @@ namespace ExpertMath
 
                 try
                 {
-                    using (StreamReader sw_ = new StreamReader(FileNames[i].FullName))
-                        alarm = Convert.ToInt16(sw_.ReadLine());
+                    using (StreamReader reader = new StreamReader(FileNames[i].FullName))
+                        alarm = Convert.ToInt16(reader.ReadLine());
 
                     if (alarm >= 0 && alarm <= 9)
                         str[i] += alarm;

@@ -215,7 +215,7 @@ namespace ExpertMath
 
         private static string ProcessReservedSymbols(string str)
         {
-            bool quate = false;
+            bool needsQuotes = false;
             char[] s = new char[str.Length*2];
             int index = 0;
 
@@ -225,13 +225,13 @@ namespace ExpertMath
                 {
                     s[index] = '"'; s[index + 1] = '"';
                     index += 2;
-                    quate = true;
+                    needsQuotes = true;
                     
                 }
                 else
                 {
                     if (str[i] == ',' || str[i] == ';' || str[i] == '\n')
-                        quate = true;
+                        needsQuotes = true;
 
                     s[index] = str[i];
                     index++;
@@ -246,7 +246,7 @@ namespace ExpertMath
 
             str = new string(output);
 
-            if (quate)
+            if (needsQuotes)
             {
                 str = str.Insert(0, "\"");
                 str += "\"";

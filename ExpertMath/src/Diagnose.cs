@@ -19,8 +19,8 @@ namespace ExpertMath
         static string program = "";
         public static void loadRules(string path)
         {
-            using (StreamReader reff = new StreamReader(path + "rules.txt", Encoding.GetEncoding("windows-1251")))
-                program = reff.ReadToEnd();
+            using (StreamReader reader = new StreamReader(path + "rules.txt", Encoding.GetEncoding("windows-1251")))
+                program = reader.ReadToEnd();
         }
 
         static string parseFunc(MathLib.CalculatedSampleData sampleData, List<BearingParam> bearingLib, Passport passport, string func)

@@ -455,15 +455,15 @@ namespace ExpertMath
                 // array is sized exactly. The second pass must apply the same three tests in the
                 // same order, or chIdx would run past the end or leave slots unfilled. Example: if
                 // channel 0 has vertical and horizontal data and channel 1 has only axial data,
-                // kof is 3 and the bearing indices are 0, 0 and 1.
-                int kof=0;
+                // channelCount is 3 and the bearing indices are 0, 0 and 1.
+                int channelCount=0;
                 foreach (var channel in sample.channel)
                 {
-                    if (channel.v_value != null && channel.v_value.Length != 0) kof++;
-                    if (channel.h_value != null && channel.h_value.Length != 0) kof++;
-                    if (channel.a_value != null && channel.a_value.Length != 0) kof++;
+                    if (channel.v_value != null && channel.v_value.Length != 0) channelCount++;
+                    if (channel.h_value != null && channel.h_value.Length != 0) channelCount++;
+                    if (channel.a_value != null && channel.a_value.Length != 0) channelCount++;
                 }
-                sampleData = new CalculatedSampleData(kof);
+                sampleData = new CalculatedSampleData(channelCount);
                 // bear_index counts source channels, including those with no data, so it equals
                 // the channel's position in sample.channel, starting from 0.
                 int bear_index = 0;
@@ -749,11 +749,11 @@ namespace ExpertMath
         {
             #region getR
 
-            double findHarmonicA_freq_start;
-            double findHarmonicA_freq_stop;
+            double band_start;
+            double band_stop;
 
             // findPeriods supplies the band edges in the same frequency units as freq.
-            findPeriods(freq, adc_freq, out findHarmonicA_freq_start, out findHarmonicA_freq_stop);//ищем третьоктавную полосу
+            findPeriods(freq, adc_freq, out band_start, out band_stop);//ищем третьоктавную полосу
 
             double[] filtered; //Отфильтрованный сигнал
             double[] fftResult; //Спектр
@@ -765,18 +765,18 @@ namespace ExpertMath
 
             // bpf writes only a.Length − 1000 outputs and leaves the rest of filtered at zero; if
             // a has 1000 or fewer entries, filtered stays all zero.
-            bpf(ref filtered, ref a, adc_freq, findHarmonicA_freq_start, findHarmonicA_freq_stop, 1000);//полосовой фильтр, 1000 отводов
+            bpf(ref filtered, ref a, adc_freq, band_start, band_stop, 1000);//полосовой фильтр, 1000 отводов
             fft(ref fftResult, ref filtered, ref fftPhase, false);
 
             // The band's RMS is doubled before the comparison. fftResult is half the length of a,
             // so the spacing inside these calls is adc_freq / a.Length.
-            double findRMSPeriod_tmp_freq = findRMSPeriod(ref fftResult, adc_freq, findHarmonicA_freq_start, findHarmonicA_freq_stop) * 2;
-            double findHarmonicATmp = findHarmonicA(ref fftResult, adc_freq, harm_num, freq, percent, present);
+            double bandRMS = findRMSPeriod(ref fftResult, adc_freq, band_start, band_stop) * 2;
+            double harmonicA = findHarmonicA(ref fftResult, adc_freq, harm_num, freq, percent, present);
             // If both values are zero this becomes 0/0, and the resulting NaN passes the cap below
             // unchanged.
-            double findToSendMax = (1 - Math.Abs((findHarmonicATmp - findRMSPeriod_tmp_freq) / (findHarmonicATmp + findRMSPeriod_tmp_freq))) * 100;
+            double ratio = (1 - Math.Abs((harmonicA - bandRMS) / (harmonicA + bandRMS))) * 100;
 
-            return findToSendMax > 100 ? 100 : findToSendMax;
+            return ratio > 100 ? 100 : ratio;
             #endregion
         }
 
@@ -1544,12 +1544,12 @@ namespace ExpertMath
             {
                 // Measures the actual shaft frequency as the strongest bin within ±passport.RF of
                 // passport.F / 60. Example: F 1500 searches around 25.
-                double session_value = findHarmonicF(ref sp, adc_freq, 1, passport.F / 60, passport.RF, passport.CF);
+                double shaft_freq = findHarmonicF(ref sp, adc_freq, 1, passport.F / 60, passport.RF, passport.CF);
                 bool need_filtered = false, need_filtered_add = false;
 
                 // Harmonic frequencies are derived from the measured value, not from the nominal
                 // one.
-                freq = getFreq(bearingLib, passport, harm_type, bear_index, unit_num, session_value, out percent, out need_filtered);
+                freq = getFreq(bearingLib, passport, harm_type, bear_index, unit_num, shaft_freq, out percent, out need_filtered);
                 if (freq == 0)
                     throw new Exception(Properties.Resources.ЧастотаFreqНеНайдена);
 
@@ -1557,7 +1557,7 @@ namespace ExpertMath
                 // searches then use 0 for it.
                 if (add_harm_type != null)
                 {
-                    add_freq = getFreq(bearingLib, passport, add_harm_type, bear_index, unit_num, session_value, out add_percent, out need_filtered_add);
+                    add_freq = getFreq(bearingLib, passport, add_harm_type, bear_index, unit_num, shaft_freq, out add_percent, out need_filtered_add);
                     if (add_freq == 0)
                         throw new Exception(Properties.Resources.ЧастотаAdd_freqНеНайдена);
                 }
