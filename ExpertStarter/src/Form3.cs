@@ -112,7 +112,7 @@ namespace ExpertStarter
                 // This drops the trailing backslash before appending, so "D:\Base\" becomes
                 // "D:\Base\Data\".
                 var path = currentDBPath.Substring(0, currentDBPath.Length - 1);
-                dBPath = path + "\\Data\\";
+                dBPath = path + AppSettings.DataSubfolderName;
             }
 
             var isDBDataFolderExists = Directory.Exists(dBPath);
